@@ -28,7 +28,7 @@ public class CustomButton : Interactable
             do
             {
                 x = Random.Range(0, DivingBells.Length);
-            } while (DivingBells[x].gameObject.activeSelf);
+            } while (DivingBells[x] == null || DivingBells[x].gameObject.activeSelf);
 
             MyceliumNetwork.RPC((uint)Plugin.ModID, "DivingBellButtonClicked", ReliableType.Reliable, x);
         }

@@ -28,7 +28,7 @@ public class FakeCustomButton : Interactable
             do
             {
                 x = Random.Range(0, DivingBells.Length);
-            } while (DivingBells[x].gameObject.activeSelf);
+            } while (DivingBells[x] == null || DivingBells[x].gameObject.activeSelf);
 
             int y = Random.Range(0, 5);
 
