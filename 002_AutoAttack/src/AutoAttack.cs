@@ -233,3 +233,130 @@ internal static class Player_OnDeath_ResetAutoAttack
         }
     }
 }
+
+// The plug-in: binds the settings and applies the patches. The toggle key turns it on at the player's position and
+// off again; while on it keeps up the player every frame and, in Attack mode, starts attacks itself.
+[BepInPlugin("AutoAttack", "AutoAttack", "1.0.0")]
+public class AutoAttack : BaseUnityPlugin
+{
+    public static AutoAttack Instance { get; private set; }
+    public static ConfigEntry<AutoMode> Mode;
+    public static ConfigEntry<bool> ReturnToStart;
+    public static ConfigEntry<float> ReturnTolerance;
+    public static ConfigEntry<int> ReEatAtRemaining;
+    public static ConfigEntry<bool> RestWhenNotRested;
+    public static ConfigEntry<float> RestTimeout;
+    public static ConfigEntry<int> RepairAtDurability;
+    public static ConfigEntry<int> CraftAmmoBelow;
+    public static ConfigEntry<int> CraftAmmoUpTo;
+    public static ConfigEntry<KeyCode> ToggleKey;
+
+    private void Awake()
+    {
+        Instance = this;
+        Mode = Config.Bind("General", "Mode", AutoMode.Attack, "Attack, Run, Jump, Sneak, Block or Dodge.");
+        ToggleKey = Config.Bind("General", "ToggleKey", KeyCode.F8, "Turns it on and off.");
+        ReturnToStart = Config.Bind("General", "ReturnToStart", true, "Walk back to where it was turned on.");
+        ReturnTolerance = Config.Bind("General", "ReturnTolerance", 1f, "Metres of drift before walking back.");
+        ReEatAtRemaining = Config.Bind("Upkeep", "ReEatAtRemaining", 20, "Percent of a food's time left at which it is eaten again; 0 is off.");
+        RestWhenNotRested = Config.Bind("Upkeep", "RestWhenNotRested", true, "Sit until Rested.");
+        RestTimeout = Config.Bind("Upkeep", "RestTimeout", 60f, "Seconds to sit before giving up on Rested.");
+        RepairAtDurability = Config.Bind("Upkeep", "RepairAtDurability", 25, "Percent of durability at which the weapon is repaired; 0 is off.");
+        CraftAmmoBelow = Config.Bind("Upkeep", "CraftAmmoBelow", 20, "Craft ammo when fewer are carried; 0 is off.");
+        CraftAmmoUpTo = Config.Bind("Upkeep", "CraftAmmoUpTo", 100, "Craft ammo up to this many.");
+
+        var harmony = new Harmony("AutoAttack");
+        harmony.PatchAll();
+        // The game's InAttack checks that hold equipping back.
+        harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"),
+            transpiler: new HarmonyMethod(typeof(EquipDuringAutoAttack), nameof(EquipDuringAutoAttack.TranspileBlocksEquip)));
+        harmony.Patch(AccessTools.Method(typeof(Player), "UpdateActionQueue"),
+            transpiler: new HarmonyMethod(typeof(EquipDuringAutoAttack), nameof(EquipDuringAutoAttack.TranspileBlocksQueuedAction)));
+    }
+
+    private void Update()
+    {
+        var player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+
+        if (Input.GetKeyDown(ToggleKey.Value))
+        {
+            if (AutoAttackState.Active)
+            {
+                AutoAttackState.Reset();
+                ShowMessage("Auto " + Mode.Value + " off");
+            }
+            else
+            {
+                AutoAttackState.Active = true;
+                AutoAttackState.Anchor = player.transform.position;
+                AutoMaintain.Reset();
+                ShowMessage("Auto " + Mode.Value + " on");
+            }
+        }
+
+        if (!AutoAttackState.Active)
+        {
+            return;
+        }
+
+        AutoAttackState.Paused = Menu.IsVisible() || InventoryGui.IsVisible();
+        AutoMaintain.Tick(player);
+        // Attack goes through the game's own call, which is why the SetControls prefix leaves it alone.
+        if (Mode.Value == AutoMode.Attack && !AutoAttackState.Paused && !AutoMaintain.Resting &&
+            !AutoMaintain.StationBusy && !ResourceWait.Waiting())
+        {
+            player.StartAttack(null, false);
+        }
+    }
+
+    public void ShowMessage(string text)
+    {
+        Logger.LogInfo(text);
+        MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, text);
+    }
+}
+
+internal static class AutoAttackState
+{
+    public static bool Active;
+    public static bool Paused;
+    public static Vector3 Anchor;
+
+    // Turning off or dying also cancels a sit or a station visit.
+    public static void Reset()
+    {
+        Active = false;
+        Paused = false;
+        AutoMaintain.Reset();
+    }
+}
+
+// Waiting starts when the local player's stamina falls to a tenth of its maximum and lasts until it is full.
+internal static class ResourceWait
+{
+    private static bool _waiting;
+
+    public static bool Waiting()
+    {
+        var player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return false;
+        }
+
+        if (player.GetStamina() <= player.GetMaxStamina() * 0.1f)
+        {
+            _waiting = true;
+        }
+        else if (player.GetStamina() >= player.GetMaxStamina())
+        {
+            _waiting = false;
+        }
+
+        return _waiting;
+    }
+}
