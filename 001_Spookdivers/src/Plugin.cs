@@ -107,6 +107,7 @@ public class Plugin : BaseUnityPlugin
     private int _playerCount = 1;
     private bool _isInPhaseState;
     private bool _isInReadyState;
+    private Coroutine? _readyState;
 
     private bool _evening;
     
@@ -184,7 +185,7 @@ public class Plugin : BaseUnityPlugin
                 FreezePlayer();
                 Ready();
                 Logger.LogInfo("Player is ready");
-                StartCoroutine(ReadyState("FactoryScene", ReadyTime.Value));
+                _readyState = StartCoroutine(ReadyState("FactoryScene", ReadyTime.Value));
             }
         }
         
@@ -409,6 +410,7 @@ public class Plugin : BaseUnityPlugin
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         { 
             Random.InitState((int)DateTime.Now.Ticks);
+            if (_readyState != null) StopCoroutine(_readyState);
             _isInReadyState = false;
             _isInPhaseState = false;
             DivingBells = [];

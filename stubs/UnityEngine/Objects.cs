@@ -143,6 +143,8 @@ public class MonoBehaviour : Component
         return coroutine;
     }
 
+    public void StopCoroutine(Coroutine routine) => routines.Remove(routine);
+
     public void StopAllCoroutines() => routines.Clear();
 
     internal void Call(string method) =>
