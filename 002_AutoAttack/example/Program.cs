@@ -8,7 +8,7 @@ using static ItemDrop.ItemData;
 new GameObject("BepInEx_Manager").AddComponent<AutoAttack.AutoAttack>();
 var player = Player.m_localPlayer = new GameObject("Viking").AddComponent<Player>();
 var inventory = player.GetInventory();
-var bow = player.GetInventory().AddItem(Prefab("Bow", ItemType.Bow, "arrows").gameObject, 1);
+var bow = inventory.AddItem(Prefab("Bow", ItemType.Bow, "arrows").gameObject, 1);
 bow.m_shared.m_useDurability = true;
 bow.m_durability = 20;
 player.EquipItem(bow);
