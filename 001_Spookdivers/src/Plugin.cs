@@ -613,33 +613,28 @@ public class Plugin : BaseUnityPlugin
         
         private void FactoryTeleportRandom()
         {
-            var sp = new Vector3();
-            sp = new Vector3(Random.Range(-120, 60), 80, Random.Range(-120, 60));
-            var dir = new Vector3();
-            dir = new Vector3(sp.x, 0, sp.z);
+            var sp = new Vector3(Random.Range(-120, 60), 80, Random.Range(-120, 60));
+            var dir = new Vector3(sp.x, 0, sp.z);
             TeleportPlayer(sp, dir);
         }
         
         private void HarborTeleportRandom()
         {
-            var sp = new Vector3();
-            sp = new Vector3(Random.Range(-48, 45), 80, Random.Range(0, 12));
-            var dir = new Vector3();
-            dir = new Vector3(sp.x, 0, sp.z);
+            var sp = new Vector3(Random.Range(-48, 45), 80, Random.Range(0, 12));
+            var dir = new Vector3(sp.x, 0, sp.z);
             TeleportPlayer(sp, dir);
         }
 
         private void MinesTeleportRandom()
         {
-            Vector3[] yPositions = { 
+            Vector3[] spawnPositions = { 
                 new(Random.Range(126,140), 80, Random.Range(80,100)), 
                 new(Random.Range(4,20), 60, Random.Range(62,65)),
                 new(Random.Range(60, 80), 50, Random.Range(111, 130)),
                 new(Random.Range(0, 10), 56, Random.Range(-3, 8))
             };
-            var sp = yPositions[Random.Range(0,4)];
-            var dir = new Vector3();
-            dir = new Vector3(sp.x, 0, sp.z);
+            var sp = spawnPositions[Random.Range(0, spawnPositions.Length)];
+            var dir = new Vector3(sp.x, 0, sp.z);
             TeleportPlayer(sp, dir);
         }
 
