@@ -281,19 +281,19 @@ public class Plugin : BaseUnityPlugin
                 switch (randomMod)
                 {
                     case 0:
-                        divingBell.transform.GetChild(2).transform.GetChild(2).transform.GetChild(0).transform.GetChild(1).transform.GetChild(0).transform.GetComponent<TMP_Text>().text = "DiveOS   V0.00rc";
+                        divingBell.transform.GetChild(2).GetChild(2).GetChild(0).GetChild(1).GetChild(0).GetComponent<TMP_Text>().text = "DiveOS   V0.00rc";
                         break;
                     case 1:
-                        divingBell.transform.GetChild(2).transform.GetChild(2).transform.GetChild(0).transform.GetChild(1).transform.GetChild(2).transform.GetComponent<TMP_Text>().text = "You are being watched";
+                        divingBell.transform.GetChild(2).GetChild(2).GetChild(0).GetChild(1).GetChild(2).GetComponent<TMP_Text>().text = "You are being watched";
                         break;
                     case 2:
-                        divingBell.transform.GetChild(2).transform.GetChild(1).gameObject.SetActive(false);
+                        divingBell.transform.GetChild(2).GetChild(1).gameObject.SetActive(false);
                         break;
                     case 3:
-                        divingBell.transform.GetChild(2).transform.GetChild(1).gameObject.SetActive(false);
+                        divingBell.transform.GetChild(2).GetChild(1).gameObject.SetActive(false);
                         break;
                     case 4:
-                        var light = divingBell.transform.GetChild(1).transform.GetChild(8).gameObject;
+                        var light = divingBell.transform.GetChild(1).GetChild(8).gameObject;
                         IEnumerator BatteryFlicker()
                         {
                             while (divingBell.gameObject.activeSelf)
@@ -481,11 +481,11 @@ public class Plugin : BaseUnityPlugin
 
                 if (scene.name == "MinesScene")
                 {
-                    bell.transform.Find("Spawns").gameObject.transform.position = new Vector3(140, 80, 80);
+                    bell.transform.Find("Spawns").position = new Vector3(140, 80, 80);
                     continue;
                 }
 
-                bell.transform.Find("Spawns").gameObject.transform.position = new Vector3(0, 70, 0);
+                bell.transform.Find("Spawns").position = new Vector3(0, 70, 0);
             }
 
             GameObject useDivingBellButton = DivingBells[0].GetComponentInChildren<UseDivingBellButton>(true).gameObject;
