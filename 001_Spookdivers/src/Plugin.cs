@@ -158,7 +158,7 @@ public class Plugin : BaseUnityPlugin
     private void Update()
         {
             if (SceneManager.GetActiveScene().name != "SurfaceScene") return;
-            if (SurfaceNetworkHandler.RoomStats == null || Player.localPlayer == null!) return;
+            if (SurfaceNetworkHandler.RoomStats == null || Player.localPlayer == null) return;
 
             if (SurfaceNetworkHandler.RoomStats.CurrentQuotaDay != _day)
             {
@@ -472,8 +472,7 @@ public class Plugin : BaseUnityPlugin
                 return;
             }
             
-            var bellParent = divingBellParent.gameObject;
-            DivingBells = bellParent.GetComponentsInChildren<DivingBell>();
+            DivingBells = divingBellParent.gameObject.GetComponentsInChildren<DivingBell>();
             
             foreach (DivingBell bell in DivingBells)
             {
@@ -589,8 +588,7 @@ public class Plugin : BaseUnityPlugin
         
         private static int RandomStateS0() {
             var field = typeof(Random.State).GetField("s0", BindingFlags.Instance | BindingFlags.NonPublic);
-            var s0Value = (int) field!.GetValue(Random.state);
-            return s0Value;
+            return (int) field!.GetValue(Random.state);
         }
 
         private void TeleportPlayer(Vector3 newPosition, Vector3 newForward)
