@@ -30,7 +30,7 @@ public class CustomButton : Interactable
                 x = Random.Range(0, DivingBells.Length);
             } while (DivingBells[x] == null || DivingBells[x].gameObject.activeSelf);
 
-            MyceliumNetwork.RPC((uint)Plugin.ModID, "DivingBellButtonClicked", ReliableType.Reliable, x);
+            MyceliumNetwork.RPC(Plugin.ModID, "DivingBellButtonClicked", ReliableType.Reliable, x);
         }
     }
 

@@ -32,7 +32,7 @@ public class FakeCustomButton : Interactable
 
             int y = Random.Range(0, 5);
 
-            MyceliumNetwork.RPC((uint)Plugin.ModID, "FakeDivingBellButtonClicked", ReliableType.Reliable, x, y);
+            MyceliumNetwork.RPC(Plugin.ModID, "FakeDivingBellButtonClicked", ReliableType.Reliable, x, y);
         }
     }
 

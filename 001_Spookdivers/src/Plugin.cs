@@ -376,7 +376,7 @@ public class Plugin : BaseUnityPlugin
         {
             _isInReadyState = true;
             _isInPhaseState = true;
-            RPC((uint)ModID, "ReadyStatusReceived", ReliableType.Reliable, "ready");
+            RPC(ModID, "ReadyStatusReceived", ReliableType.Reliable, "ready");
         }
 
         public void NotReady()
@@ -384,7 +384,7 @@ public class Plugin : BaseUnityPlugin
             _isInReadyState = false;
             _isInPhaseState = false;
             BlackScreen.instance.blackScreenForSeconds = 0f;
-            RPC((uint)ModID, "ReadyStatusReceived", ReliableType.Reliable, "not ready");
+            RPC(ModID, "ReadyStatusReceived", ReliableType.Reliable, "not ready");
         }
 
         [CustomRPC]
@@ -574,7 +574,7 @@ public class Plugin : BaseUnityPlugin
                     Destroy(callFakeDivingBellButton.GetComponent<UseDivingBellButton>());
                     callFakeDivingBellButton.AddComponent<FakeCustomButton>();
                     callFakeDivingBellButton.SetActive(true);
-                    if (IsHost) RPC((uint)ModID, "RPC_MakeStaticSeed", ReliableType.Reliable, RandomStateS0());
+                    if (IsHost) RPC(ModID, "RPC_MakeStaticSeed", ReliableType.Reliable, RandomStateS0());
                 }
             }
 
@@ -642,11 +642,11 @@ public class Plugin : BaseUnityPlugin
         }
         
         private void FreezePlayer() {
-            RPC((uint)ModID, "RPC_FreezePlayer", ReliableType.Reliable, Player.localPlayer.refs.view.ViewID);
+            RPC(ModID, "RPC_FreezePlayer", ReliableType.Reliable, Player.localPlayer.refs.view.ViewID);
         }
         
         private void UnfreezePlayer() {
-            RPC((uint)ModID, "RPC_UnFreezePlayer", ReliableType.Reliable, Player.localPlayer.refs.view.ViewID);
+            RPC(ModID, "RPC_UnFreezePlayer", ReliableType.Reliable, Player.localPlayer.refs.view.ViewID);
         }
 
         [CustomRPC]
